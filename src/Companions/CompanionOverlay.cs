@@ -47,12 +47,12 @@ namespace Companions {
 
 			// The arrays assume exactly three companions, one per index.
 			for (int i = 0; i < 3; i++) {
-				if(companions[i].Motion.db == CompanionState.Hidden)
+				if(companions[i].Motion.State == CompanionState.Hidden)
 					return;																// alguno oculto: no hay escena
 				// Positions are relative to the active screen. SyncCompanions adds the screen
 				// offset back.
-				xs[i] = companions[i].Motion.cu - bounds.Left;
-				ys[i] = companions[i].Motion.cv - bounds.Top;
+				xs[i] = companions[i].Motion.positionX - bounds.Left;
+				ys[i] = companions[i].Motion.positionY - bounds.Top;
 				widths[i] = companions[i].GetFrameWidth();										// anchos respectivos
 				visibles[i] = companions[i].Visible;											// y visibilidades
 			}
@@ -86,7 +86,7 @@ namespace Companions {
 				// Algún compañero visible cuelga o corre
 				bool active = false;
 				foreach(global::Companions.CompanionWindow companion in companions)
-					active |= companion.Visible && (companion.Motion.db == CompanionState.Hang || companion.Motion.db == CompanionState.Run);
+					active |= companion.Visible && (companion.Motion.State == CompanionState.Hang || companion.Motion.State == CompanionState.Run);
 				
 				if(wanderEnabled && sequencer.Tick(elapsed, active))
 					Refresh();
@@ -109,8 +109,8 @@ namespace Companions {
 				// A null Adventure marks a companion that is not taking part in the current step.
 				companions[i].Adventure = actor.Visible ? actor : null;
 				if(actor.Visible) {
-					companions[i].Motion.cu =		bounds.Left + actor.X;
-					companions[i].Motion.cv =		bounds.Top + actor.Y;
+					companions[i].Motion.positionX =		bounds.Left + actor.X;
+					companions[i].Motion.positionY =		bounds.Top + actor.Y;
 				}
 				companions[i].Redraw();
 			}
@@ -128,7 +128,7 @@ namespace Companions {
 			foreach(global::Companions.CompanionWindow companion in companions)
 				if (companion.Adventure != null) {
 					companion.Adventure = null;
-					companion.Motion.a();
+					companion.Motion.Drop();
 					companion.InvalidateFrame();
 					companion.Redraw();
 				}

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 [assembly: AssemblyVersion("0.7.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Companions.Tests")]
 
 namespace Companions
 {
