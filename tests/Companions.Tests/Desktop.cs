@@ -53,9 +53,9 @@ namespace Companions.Tests
         internal ComboBox Combo(string item) { return Control<ComboBox>(c => c.Items.Contains(item)); }
         internal void Hotkey(int id) { Call(Panel, "WndProc", Message.Create(Panel.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)); }
 
-        internal static void Mouse(CompanionWindow pet, string handler, int clicks = 1, int x = 10, int y = 10)
+        internal static void Mouse(CompanionWindow pet, string handler, int clicks = 1)
         {
-            Call(pet, "On" + handler, new MouseEventArgs(MouseButtons.Left, clicks, x, y, 0));
+            Call(pet, "On" + handler, new MouseEventArgs(MouseButtons.Left, clicks, 10, 10, 0));
         }
 
         public void Dispose() { App.Exit(); App.Dispose(); }
