@@ -228,9 +228,10 @@ namespace Companions
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left) return;
+            if (e.Button != MouseButtons.Left || e.Clicks > 1) return;
             // A drag takes over from any running adventure and leaves any platform behind before
-            // the window starts following the cursor.
+            // the window starts following the cursor. The second press of a double-click starts
+            // none, so the double-click can jump.
             Controller.StopScheduler();
             Dragging = true; DragOffset = e.Location; Capture = true;
             Motion.CurrentPlatform = null;

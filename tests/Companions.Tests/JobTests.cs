@@ -94,7 +94,12 @@ namespace Companions.Tests
                 Assert.True(hugo.Motion.positionY > 290);
 
                 desktop.Run(2);
+                Desktop.Mouse(bruno, "MouseDown");
+                Desktop.Mouse(bruno, "MouseUp");
+                desktop.Run(0.5);
+                Desktop.Mouse(bruno, "MouseDown", 2);
                 Desktop.Mouse(bruno, "MouseDoubleClick", 2);
+                Desktop.Mouse(bruno, "MouseUp", 2);
                 Assert.Equal(CompanionState.Jump, bruno.Motion.State);
                 desktop.Run(3);
                 Desktop.Click(hugo.ContextMenuStrip, "Saludar");
