@@ -295,7 +295,7 @@ namespace Companions
                     // Timeline: walk to the edge 0-3 s, climb 3-7, hang 7-8, then cross hand over
                     // hand 8-20 at six steps a second, offset by actor. Hang again 20-21, then
                     // drop over 3 s to a quarter slot and land on frame 4.
-                    if (t < 3) { actor.X = Ease(OriginX[i], startX, t / 3.0); actor.Y = Ease(OriginY[i], groundY, t / 3.0); actor.Frame = (int)(t * 8) % 4; actor.Flip = !fromLeft; }
+                    if (t < 3) { actor.X = Ease(OriginX[i], startX, t / 3.0); actor.Y = Ease(OriginY[i], groundY, t / 3.0); actor.Frame = (int)(t * 8) % 4; actor.Flip = fromLeft; }
                     else if (t < 7) { actor.X = startX; actor.Y = Ease(groundY, 0, (t - 3.0) / 4.0); actor.Frame = 8 + (int)(t * 5) % 2; actor.Flip = fromLeft; }
                     else if (t < 8) { actor.X = startX; actor.Y = 0; actor.Frame = 10; actor.Pinned = true; }
                     else if (t < 20) { actor.X = Ease(startX, endX, (t - 8) / 12.0); actor.Y = 0; actor.Pinned = true; int step = (int)((t - 8) * 6 + i) % 4; actor.Frame = step % 2 == 0 ? 10 : (step == 1 ? 8 : 9); actor.Flip = !((step >= 2) == fromLeft); }

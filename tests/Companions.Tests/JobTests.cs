@@ -302,7 +302,12 @@ namespace Companions.Tests
                     Assert.False(desktop.Panel.Visible);
                     Assert.Equal(button.Item2, desktop.Planner.Scene);
                     if (button.Item2 == 3) Assert.Equal(button.Item3, desktop.Planner.IsAlternate);
-                    desktop.Run(3);
+                    desktop.Run(1);
+                    // On the way to the ceiling crossing's edges, each companion faces the way it walks.
+                    double[] walked = desktop.Pets.Select(p => p.Adventure.X).ToArray();
+                    desktop.Run(0.5);
+                    if (button.Item2 == 5) for (int i = 0; i < 3; i++) Assert.Equal(desktop.Pets[i].Adventure.X < walked[i], desktop.Pets[i].Adventure.Flip);
+                    desktop.Run(1.5);
                     Assert.True(desktop.Planner.Playing);
                     // The ceiling crossing has no prop.
                     bool shown = Desktop.Get<Form>(desktop.Overlay, "subjectWindow").Visible || Desktop.Get<Form>(desktop.Overlay, "cameraWindow").Visible;
