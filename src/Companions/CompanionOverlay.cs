@@ -11,20 +11,20 @@ namespace Companions {
 	sealed class CompanionOverlay : IDisposable {
 
 		readonly TrayAppContext context;
-		readonly global::Companions.CompanionWindow[] companions;
-		readonly CompanionWindow subjectWindow;
-		readonly CompanionWindow cameraWindow;
+		readonly CompanionWindow[] companions;
+		readonly PropWindow subjectWindow;
+		readonly PropWindow cameraWindow;
 		internal readonly CutsceneDirector planner = new CutsceneDirector();
 		internal bool wanderEnabled = true;
 		readonly Sequencer sequencer = new Sequencer();
 
 		// .............................................................................
-		internal CompanionOverlay(TrayAppContext appContext, global::Companions.CompanionWindow[] windows) {
+		internal CompanionOverlay(TrayAppContext appContext, CompanionWindow[] windows) {
 			context = appContext;
 			companions = windows;
 			// The two prop windows draw planner.Subject and planner.Camera.
-			subjectWindow = new CompanionWindow(this, planner.Subject);
-			cameraWindow = new CompanionWindow(this, planner.Camera);
+			subjectWindow = new PropWindow(this, planner.Subject);
+			cameraWindow = new PropWindow(this, planner.Camera);
 		}
 
 		// .............................................................................
@@ -85,7 +85,7 @@ namespace Companions {
 			if(!planner.Playing) {
 				// Algún compañero visible cuelga o corre
 				bool active = false;
-				foreach(global::Companions.CompanionWindow companion in companions)
+				foreach(CompanionWindow companion in companions)
 					active |= companion.Visible && (companion.Motion.State == CompanionState.Hang || companion.Motion.State == CompanionState.Run);
 				
 				if(wanderEnabled && sequencer.Tick(elapsed, active))
@@ -125,7 +125,7 @@ namespace Companions {
 			planner.Stop();
 			sequencer.Reset();
 
-			foreach(global::Companions.CompanionWindow companion in companions)
+			foreach(CompanionWindow companion in companions)
 				if (companion.Adventure != null) {
 					companion.Adventure = null;
 					companion.Motion.Drop();
@@ -153,7 +153,7 @@ namespace Companions {
 
 		// =========================================================================
 		// =========================================================================
-		sealed class CompanionWindow : Form {
+		sealed class PropWindow : Form {
 
 			readonly CompanionOverlay owner;
 			readonly CutsceneDirector.Sprite sprite;
@@ -161,7 +161,7 @@ namespace Companions {
 			readonly Dictionary<string, Bitmap> sprites = new Dictionary<string, Bitmap>();
 
 			// .........................................................................
-			internal CompanionWindow(CompanionOverlay overlay, CutsceneDirector.Sprite target) {
+			internal PropWindow(CompanionOverlay overlay, CutsceneDirector.Sprite target) {
 				owner = overlay;
 				sprite = target;
 				FormBorderStyle = FormBorderStyle.None;
@@ -279,7 +279,7 @@ namespace Companions {
 				}
 				base.Dispose(disposing);
 			}
-		} // CompanionWindow
+		} // PropWindow
 
 
 
