@@ -156,14 +156,14 @@ namespace Companions {
 		sealed class PropWindow : Form {
 
 			readonly CompanionOverlay owner;
-			readonly CutsceneDirector.Sprite sprite;
+			readonly CutsceneDirector.Sprite actor;
 			readonly Bitmap logo;
 			readonly Dictionary<string, Bitmap> sprites = new Dictionary<string, Bitmap>();
 
 			// .........................................................................
 			internal PropWindow(CompanionOverlay overlay, CutsceneDirector.Sprite target) {
 				owner = overlay;
-				sprite = target;
+				actor = target;
 				FormBorderStyle = FormBorderStyle.None;
 				ShowInTaskbar = false;
 				TopMost = true;
@@ -204,7 +204,6 @@ namespace Companions {
 			internal void Redraw() {
 
 				// Draws the scene sprite
-				CutsceneDirector.Sprite actor = sprite;
 				// The window hides when no scene is playing, when the sprite is nearly
 				// transparent, or when it has no label.
 				if(!owner.planner.Playing || actor.Alpha <= 0.01 || actor.Label.Length == 0) {
