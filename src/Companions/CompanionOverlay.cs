@@ -179,7 +179,7 @@ namespace Companions {
 				CreateParams cp = base.CreateParams;
 				// These styles keep the window click-through, out of the taskbar and tab switcher,
 				// and never focused.
-				cp.ExStyle |= 0x8000000 | 524288 | 128 | 32;	// WS_EX_NOACTIVATE (0x8000000) | WS_EX_LAYERED (0x80000) | WS_EX_TOOLWINDOW (0x80) | WS_EX_TRANSPARENT (0x20)
+				cp.ExStyle |= PortalCompanions.Native.WS_EX_NOACTIVATE | PortalCompanions.Native.WS_EX_LAYERED | PortalCompanions.Native.WS_EX_TOOLWINDOW | 0x20;	// WS_EX_TRANSPARENT (0x20)
 				return cp;
 			} }
 

@@ -86,10 +86,9 @@ namespace Companions
 
         protected override CreateParams CreateParams
         {
-            // Adds WS_EX_LAYERED (0x00080000) and WS_EX_NOACTIVATE (0x08000000). The window is
-            // painted as a per-pixel image, and clicking a character never takes focus from the
-            // app the user is working in.
-            get { CreateParams p = base.CreateParams; p.ExStyle |= 0x00080000 | 0x08000000; return p; }
+            // Adds WS_EX_LAYERED and WS_EX_NOACTIVATE. The window is painted as a per-pixel image,
+            // and clicking a character never takes focus from the app the user is working in.
+            get { CreateParams p = base.CreateParams; p.ExStyle |= PortalCompanions.Native.WS_EX_LAYERED | PortalCompanions.Native.WS_EX_NOACTIVATE; return p; }
         }
 
         protected override bool ShowWithoutActivation { get { return true; } }
