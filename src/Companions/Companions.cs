@@ -25,7 +25,7 @@ namespace Companions {
    Area = area; positionX = Math.Max(area.Left, Math.Min(positionX, area.Right - width)); positionY = Math.Min(positionY, area.Bottom - height); CurrentPlatform = null; velocityY = 0;
    this.SetState(CompanionState.Fall, 0);
   }
-  public void Update(double elapsed, System.Collections.Generic.IList<Platform> platforms) {
+  public void Update(double elapsed, IList<Platform> platforms) {
    // The step is capped at 50 ms before Speed scales it, so a stalled frame cannot carry a fall
    // through a ledge.
    if (State == CompanionState.Hidden) return; elapsed = Math.Max(0, Math.Min(0.05, elapsed)) * this.Speed; this.StateTimer += elapsed;
@@ -73,7 +73,7 @@ namespace Companions {
     if (velocityY >= 0) foreach (Platform candidate in platforms) if (positionX + width * 0.5 >= candidate.Left && positionX + width * 0.5 <= candidate.Right && previousBottom <= candidate.Top + 2 && positionY + height >= candidate.Top) { if (landing == null || candidate.Top < landing.Top) landing = candidate; }
     if (landing != null) { CurrentPlatform = landing; positionY = landing.Top - height; velocityY = velocityX = 0; this.SetState(CompanionState.Land, 0.38); }
     // Falling past the bottom wraps the companion back above the top.
-    if (positionY > Area.Bottom + (int)height) { positionY = Area.Top - (int)height; velocityY = 0; }
+    if (positionY > Area.Bottom + height) { positionY = Area.Top - height; velocityY = 0; }
    } else if (this.StateTimer >= this.StateDuration) {
     // Jump, Idle, Groom, Land and Sit only wait out their duration. Groom and Land then sit, and
     // the others walk.

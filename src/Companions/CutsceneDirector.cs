@@ -115,7 +115,7 @@ namespace Companions
             double targetX = Clamp(Width * slot - Sizes[actor] / 2, 0, Width - Sizes[actor]);
             sprite.X = Ease(OriginX[actor], targetX, progress);
             sprite.Y = Ease(OriginY[actor], Height - StandHeight(Sizes[actor]), progress);
-            sprite.Frame = ((int)(time * 8)) % 4;
+            sprite.Frame = (int)(time * 8) % 4;
             // Faces left only while the walk is still heading left.
             sprite.Flip = OriginX[actor] > targetX && progress < 1;
         }
@@ -241,7 +241,7 @@ namespace Companions
                 if (Present[i])
                 {
                     Sprite actor = Actors[i]; double size = Sizes[i];
-                    WalkTo(i, ((double)i + 1.0) / 4.0, t / 2.0, t);
+                    WalkTo(i, (i + 1.0) / 4.0, t / 2.0, t);
                     if (t >= 2)
                     {
                         // Nobody performs between 10 and 13 s. Actor 0 performs until 27 s and
@@ -360,7 +360,7 @@ namespace Companions
                 if (Present[i])
                 {
                     Sprite actor = Actors[i];
-                    WalkTo(i, ((double)i + 1.0) / 4.0, t / 2.0, t);
+                    WalkTo(i, (i + 1.0) / 4.0, t / 2.0, t);
                     if (t >= 2)
                     {
                         // Actor 0 performs until 10 s and actor 2 from 4 to 10 s. In the walking

@@ -258,7 +258,7 @@ namespace Companions
             Motion.Area = Controller.GetActiveScreenBounds();
             // Only X is clamped, so the full width fits the area. If the area is narrower than the
             // character, Max wins and the left edge sits on Area.Left.
-            Motion.positionX = Math.Max((double)Motion.Area.Left, Math.Min(Motion.positionX, (double)(Motion.Area.Right - Motion.width)));
+            Motion.positionX = Math.Max(Motion.Area.Left, Math.Min(Motion.positionX, Motion.Area.Right - Motion.width));
             Motion.Drop();
         }
 
