@@ -165,7 +165,7 @@ namespace Companions
             else if (t < 20) { angle = Ease(0.0, -90.0, (t - 18.0) / 2.0); cx = right - radius + radius * Math.Cos(angle * Math.PI / 180.0); cy = top + radius + radius * Math.Sin(angle * Math.PI / 180.0); Subject.Angle = angle - 90.0; }
             else if (t < 26) { cx = Ease(right - radius, left + radius, (t - 20.0) / 6.0); cy = top; Subject.Angle = -180.0; }
             else if (t < 28) { angle = Ease(-90.0, -180.0, (t - 26.0) / 2.0); cx = left + radius + radius * Math.Cos(angle * Math.PI / 180.0); cy = top + radius + radius * Math.Sin(angle * Math.PI / 180.0); Subject.Angle = angle - 90.0; }
-            else if (t < 33) { cx = left; cy = Ease(top + radius, bottom - radius, (t - 28.0) / 5.0); Subject.Angle = -180.0 - 90.0; }
+            else if (t < 33) { cx = left; cy = Ease(top + radius, bottom - radius, (t - 28.0) / 5.0); Subject.Angle = -270.0; }
             else if (t < 35) { angle = Ease(-180.0, -270.0, (t - 33.0) / 2.0); cx = left + radius + radius * Math.Cos(angle * Math.PI / 180.0); cy = bottom - radius + radius * Math.Sin(angle * Math.PI / 180.0); Subject.Angle = angle - 90.0; }
             else if (t < 39) { cx = Ease(left + radius, parkX, (t - 35.0) / 4.0); Subject.Angle = -360.0; }
             else if (t < 43) { cx = parkX; Subject.Angle = -360.0; }
@@ -218,7 +218,7 @@ namespace Companions
                         // The alternate fall is quadratic over 3.4 s; the normal exit is a 2 s hop
                         // back home.
                         actor.Y = IsAlternate ? fromY + (groundY - fromY) * leaving * leaving : groundY - Math.Sin(leaving * Math.PI) * size * .16;
-                        actor.Frame = leaving < .88 ? 6 + 5 : leaving < 1 ? 6 + 6 : 6 + (int)(t * 4) % 2;
+                        actor.Frame = leaving < .88 ? 11 : leaving < 1 ? 12 : 6 + (int)(t * 4) % 2;
                         actor.Alpha = 1; actor.Flip = homeX < fromX;
                     }
                 }
@@ -298,7 +298,7 @@ namespace Companions
                     if (t < 3) { actor.X = Ease(OriginX[i], startX, t / 3.0); actor.Y = Ease(OriginY[i], groundY, t / 3.0); actor.Frame = (int)(t * 8) % 4; actor.Flip = fromLeft; }
                     else if (t < 7) { actor.X = startX; actor.Y = Ease(groundY, 0, (t - 3.0) / 4.0); actor.Frame = 8 + (int)(t * 5) % 2; actor.Flip = fromLeft; }
                     else if (t < 8) { actor.X = startX; actor.Y = 0; actor.Frame = 10; actor.Pinned = true; }
-                    else if (t < 20) { actor.X = Ease(startX, endX, (t - 8) / 12.0); actor.Y = 0; actor.Pinned = true; int step = (int)((t - 8) * 6 + i) % 4; actor.Frame = step % 2 == 0 ? 10 : (step == 1 ? 8 : 9); actor.Flip = !((step >= 2) == fromLeft); }
+                    else if (t < 20) { actor.X = Ease(startX, endX, (t - 8) / 12.0); actor.Y = 0; actor.Pinned = true; int step = (int)((t - 8) * 6 + i) % 4; actor.Frame = step % 2 == 0 ? 10 : (step == 1 ? 8 : 9); actor.Flip = (step >= 2) != fromLeft; }
                     else if (t < 21) { actor.X = endX; actor.Y = 0; actor.Frame = 10; actor.Pinned = true; }
                     else
                     {
@@ -554,7 +554,7 @@ namespace Companions
             if (Remaining > 0) return false;
             // While waitLonger holds, a due scene is held back for at most 16 s of extra ticks.
             // Accumulated grows only while waiting.
-            if (waitLonger) { Accumulated += delta; if (Accumulated < 2 * 8) return false; }
+            if (waitLonger) { Accumulated += delta; if (Accumulated < 16) return false; }
             Reset();
             return true;
         }

@@ -47,7 +47,7 @@ namespace Companions
         /// Sentinel values that match no real frame or position, so the first Redraw always paints.
         /// </summary>
         private double FrameAlpha = -1;
-        private int Frame = -1, FrameX = -2147483648, FrameY = -2147483648;
+        private int Frame = -1, FrameX = int.MinValue, FrameY = int.MinValue;
 
         internal CompanionWindow(TrayAppContext owner, string character, double scale, int seed, Rectangle start)
         {
