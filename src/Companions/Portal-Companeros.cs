@@ -17,7 +17,7 @@ namespace Companions
     sealed class CompanionWindow : Form
     {
         internal readonly Companion Motion;
-        private readonly Bitmap Front, Back;
+        private readonly Bitmap SpriteSheet, AdventureSheet;
         internal CutsceneDirector.Sprite Adventure;
         private Bitmap[] AdventureFrames;
         private bool FrameStationary;
@@ -35,7 +35,7 @@ namespace Companions
         /// </summary>
         internal Bitmap GetSpriteSheet()
         {
-            return Front;
+            return SpriteSheet;
         }
 
         internal int GetFrameWidth()
@@ -56,16 +56,16 @@ namespace Companions
             // The file image is copied and then disposed, so the kept bitmap does not depend on
             // the stream opened by FromFile.
             using (Image source = Image.FromFile(Path.Combine(Program.AppDirectory, "assets", character + ".png")))
-                Front = new Bitmap(source);
+                SpriteSheet = new Bitmap(source);
             // Any name other than "hugo" or "bruno" falls through to the "dario-laptop" sheet.
             string file = character == "hugo" ? "hugo-camera" :
                           character == "bruno" ? "bruno-pilot" : "dario-laptop";
-            Back = new Bitmap(Path.Combine(Program.AppDirectory, "assets", file + ".png"));
+            AdventureSheet = new Bitmap(Path.Combine(Program.AppDirectory, "assets", file + ".png"));
             // The adventure sheet must be exactly two 384-pixel cells side by side, because
             // Rescale reads it with fixed 384 offsets.
-            if (Back.Width != 768 || Back.Height != 384) throw new InvalidDataException("Invalid adventure image");
+            if (AdventureSheet.Width != 768 || AdventureSheet.Height != 384) throw new InvalidDataException("Invalid adventure image");
             // Cells are found by integer division by 4, so each dimension must divide evenly.
-            if (Front.Width % 4 != 0 || Front.Height % 4 != 0)
+            if (SpriteSheet.Width % 4 != 0 || SpriteSheet.Height % 4 != 0)
                 throw new InvalidDataException("La imagen de " + character + " no contiene una cuadrícula 4 × 4.");
 
             // 180 × 180 is only a starting size. Rescale(1) below replaces it with the scaled
@@ -77,7 +77,7 @@ namespace Companions
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Saludar", null, this.SayHello);
             menu.Items.Add("Ver próxima aventura", null, this.NextAdventure);
-            menu.Items.Add("Pausar / continuar", null, this.PauseOne);
+            menu.Items.Add("Pausar / continuar", null, this.TogglePause);
             menu.Items.Add("Controles", null, this.ShowControls);
             menu.Items.Add("Cerrar los tres", null, this.CloseAll);
             ContextMenuStrip = menu;
@@ -114,7 +114,7 @@ namespace Companions
             // copies. Readers add 16 when flipped.
             Frames = new Bitmap[32];
             FrameBounds = new Rectangle[32];
-            int cellWidth = Front.Width / 4, cellHeight = Front.Height / 4;
+            int cellWidth = SpriteSheet.Width / 4, cellHeight = SpriteSheet.Height / 4;
             for (int cell = 0; cell < 16; cell++)
             {
                 Bitmap frame = new Bitmap(target, target, PixelFormat.Format32bppPArgb);
@@ -125,7 +125,7 @@ namespace Companions
                     g.CompositingMode = CompositingMode.SourceCopy;
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                    g.DrawImage(Front, new Rectangle(0, 0, target, target),
+                    g.DrawImage(SpriteSheet, new Rectangle(0, 0, target, target),
                         new Rectangle(cell % 4 * cellWidth, cell / 4 * cellHeight, cellWidth, cellHeight), GraphicsUnit.Pixel);
                 }
                 Frames[cell] = frame;
@@ -144,7 +144,7 @@ namespace Companions
                 {
                     g.CompositingMode = CompositingMode.SourceCopy;
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(Back, new Rectangle(0, 0, target, target),
+                    g.DrawImage(AdventureSheet, new Rectangle(0, 0, target, target),
                         new Rectangle(side * 384, 0, 384, 384), GraphicsUnit.Pixel);
                 }
                 AdventureFrames[side] = frame;
@@ -231,7 +231,7 @@ namespace Companions
             // A drag takes over from any running adventure and leaves any platform behind before
             // the window starts following the cursor. The second press of a double-click starts
             // none, so the double-click can jump.
-            Controller.StopScheduler();
+            Controller.StopAdventure();
             Dragging = true; DragOffset = e.Location; Capture = true;
             Motion.CurrentPlatform = null;
             Motion.SetState(CompanionState.Hidden, 0d);
@@ -272,8 +272,8 @@ namespace Companions
         {
             if (disposing)
             {
-                Front.Dispose();
-                Back.Dispose();
+                SpriteSheet.Dispose();
+                AdventureSheet.Dispose();
                 if (AdventureFrames != null) foreach (Bitmap value in AdventureFrames) value.Dispose();
                 if (Frames != null) foreach (Bitmap value in Frames) value.Dispose();
             }
@@ -282,9 +282,9 @@ namespace Companions
 
         private void SayHello(object sender, EventArgs e) { Motion.Jump(); }
 
-        private void NextAdventure(object sender, EventArgs e) { Controller.Resume(); }
+        private void NextAdventure(object sender, EventArgs e) { Controller.ShowNextAdventure(); }
 
-        private void PauseOne(object sender, EventArgs e) { Controller.TogglePause(); }
+        private void TogglePause(object sender, EventArgs e) { Controller.TogglePause(); }
 
         private void ShowControls(object sender, EventArgs e) { Controller.ShowControlPanel(); }
 
@@ -353,7 +353,7 @@ namespace Companions
             auto.CheckedChanged += delegate { controller.SetAutoAdventures(auto.Checked); };
             Controls.Add(auto);
             Button next = new Button { Text = "Ver próxima aventura", Location = new Point(25, 423), Size = new Size(380, 36) };
-            next.Click += delegate { controller.Resume(); };
+            next.Click += delegate { controller.ShowNextAdventure(); };
             Controls.Add(next);
             string[] labels = { "Guagua: vuelta completa", "Guagua: salto desde el techo", "Cruzar el techo con las manos", "Descubrir al extraterrestre", "Visita del chupacabras", "Visita del alado" };
             // These arrays run parallel to labels. A variant of -1 is passed as-is for adventures
@@ -363,7 +363,7 @@ namespace Companions
             {
                 int adventure = adventures[i], variant = variants[i];
                 Button button = new Button { Text = labels[i], Location = new Point(25, 467 + i * 39), Size = new Size(380, 35) };
-                button.Click += delegate { controller.ResumeAt(adventure, variant); Hide(); };
+                button.Click += delegate { controller.ShowAdventure(adventure, variant); Hide(); };
                 Controls.Add(button);
             }
             FormClosing += delegate(object s, FormClosingEventArgs e)
@@ -407,7 +407,7 @@ namespace Companions
         readonly CompanionWindow[] Pets = new CompanionWindow[3];
         CompanionOverlay Overlay;
         readonly NotifyIcon Tray;
-        readonly ControlPanelForm Help;
+        readonly ControlPanelForm ControlPanel;
         readonly System.Windows.Forms.Timer Loop = new System.Windows.Forms.Timer();
         readonly Stopwatch Watch = Stopwatch.StartNew();
         double Last;
@@ -437,10 +437,10 @@ namespace Companions
             // Seeds 1927, 2106 and 2285 are spaced apart so the three characters move differently.
             for (int i = 0; i < 3; i++) Pets[i] = new CompanionWindow(this, names[i], scales[i], 1927 + i * 179, GetActiveScreenBounds());
             Overlay = new CompanionOverlay(this, Pets);
-            Help = new ControlPanelForm(this);
+            ControlPanel = new ControlPanelForm(this);
             // Closing MainForm would end the message loop, which is why its FormClosing only hides
             // the panel unless Exit is running.
-            MainForm = Help;
+            MainForm = ControlPanel;
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Controles", null, this.Tray_OpenControls);
             menu.Items.Add("Pausar / continuar", null, this.Tray_TogglePause);
@@ -455,7 +455,7 @@ namespace Companions
 
             Platforms = PortalCompanions.Native.Platforms(GetActiveScreenBounds());
             foreach (CompanionWindow pet in Pets) { pet.Show(); pet.Redraw(); }
-            Help.Show();
+            ControlPanel.Show();
             Last = Watch.Elapsed.TotalSeconds;
             Loop.Interval = 33; Loop.Tick += this.Tick; Loop.Start();
         }
@@ -477,7 +477,7 @@ namespace Companions
                 foreach (CompanionWindow pet in Pets)
                     if (pet.Motion.Area != current)
                     {
-                        StopScheduler();
+                        StopAdventure();
                         pet.Motion.UpdateArea(current);
                     }
             }
@@ -492,21 +492,21 @@ namespace Companions
             }
         }
 
-        internal void ResumeAt(int adventure, int variant)
+        internal void ShowAdventure(int adventure, int variant)
         {
             Paused = false;
             Tray.Text = "El Portal Enigmático · Compañeros";
             Overlay.RefreshAt(adventure, variant);
         }
 
-        internal void Resume()
+        internal void ShowNextAdventure()
         {
             Paused = false;
             Tray.Text = "El Portal Enigmático · Compañeros";
             Overlay.Refresh();
         }
 
-        internal void StopScheduler()
+        internal void StopAdventure()
         {
             // Overlay is assigned only after the windows are built, so earlier calls do nothing.
             if (Overlay != null) Overlay.Reset();
@@ -519,7 +519,7 @@ namespace Companions
 
         internal void SetCompanionVisible(int pet, bool visible)
         {
-            StopScheduler();
+            StopAdventure();
             // The area is refreshed before showing, so a character hidden on another monitor
             // reappears inside the current one.
             if (visible) { Pets[pet].Motion.UpdateArea(GetActiveScreenBounds()); Pets[pet].Show(); return; }
@@ -528,7 +528,7 @@ namespace Companions
 
         internal void SetScale(double value)
         {
-            StopScheduler();
+            StopAdventure();
             foreach (CompanionWindow pet in Pets)
             {
                 pet.Rescale(value); pet.Motion.UpdateArea(GetActiveScreenBounds());
@@ -537,7 +537,7 @@ namespace Companions
 
         internal void SetScreen(int index)
         {
-            StopScheduler(); ScreenIndex = index;
+            StopAdventure(); ScreenIndex = index;
             // Rescans right away instead of waiting up to 0.4 s with the old monitor's windows.
             Platforms = PortalCompanions.Native.Platforms(GetActiveScreenBounds());
             foreach (CompanionWindow pet in Pets) pet.Motion.UpdateArea(GetActiveScreenBounds());
@@ -551,20 +551,20 @@ namespace Companions
 
         internal void ShowControlPanel()
         {
-            Help.Show(); Help.Activate();
+            ControlPanel.Show(); ControlPanel.Activate();
         }
 
         internal void Exit()
         {
-            // Guards against re-entry. Help.Close below raises FormClosing, and the hotkey, tray
-            // and menus can all call Exit.
+            // Guards against re-entry. ControlPanel.Close below raises FormClosing, and the hotkey,
+            // tray and menus can all call Exit.
             if (Exiting) return;
             Exiting = true;
             Loop.Stop();
             Overlay.Reset();
             Tray.Visible = false;
             foreach (CompanionWindow pet in Pets) pet.Close();
-            Help.Close();
+            ControlPanel.Close();
             ExitThread();
         }
 
@@ -573,7 +573,7 @@ namespace Companions
             if (disposing)
             {
                 Overlay.Dispose(); Loop.Dispose();
-                Tray.Dispose(); foreach (CompanionWindow pet in Pets) pet.Dispose(); Help.Dispose();
+                Tray.Dispose(); foreach (CompanionWindow pet in Pets) pet.Dispose(); ControlPanel.Dispose();
                 // The shared system icon is not disposed. Only an icon loaded from file is.
                 if (AppIcon != SystemIcons.Application) AppIcon.Dispose();
             }
@@ -584,11 +584,11 @@ namespace Companions
 
         private void Tray_TogglePause(object sender, EventArgs e) { TogglePause(); }
 
-        private void Tray_NextAdventure(object sender, EventArgs e) { Resume(); }
+        private void Tray_NextAdventure(object sender, EventArgs e) { ShowNextAdventure(); }
 
         private void Tray_Together(object sender, EventArgs e)
         {
-            StopScheduler();
+            StopAdventure();
             foreach (CompanionWindow pet in Pets) pet.Motion.UpdateArea(GetActiveScreenBounds());
         }
 

@@ -29,7 +29,7 @@ namespace Companions.Tests
         }
 
         internal CompanionWindow[] Pets { get { return Get<CompanionWindow[]>(App, "Pets"); } }
-        internal ControlPanelForm Panel { get { return Get<ControlPanelForm>(App, "Help"); } }
+        internal ControlPanelForm Panel { get { return Get<ControlPanelForm>(App, "ControlPanel"); } }
         internal NotifyIcon Tray { get { return Get<NotifyIcon>(App, "Tray"); } }
         internal CompanionOverlay Overlay { get { return Get<CompanionOverlay>(App, "Overlay"); } }
         internal CutsceneDirector Planner { get { return Overlay.planner; } }
