@@ -15,7 +15,7 @@ namespace Companions {
 		readonly PropWindow subjectWindow;
 		readonly PropWindow cameraWindow;
 		internal readonly CutsceneDirector planner = new CutsceneDirector();
-		internal bool wanderEnabled = true;
+		internal bool autoAdventures = true;
 		readonly Sequencer sequencer = new Sequencer();
 
 		// .............................................................................
@@ -28,12 +28,12 @@ namespace Companions {
 		}
 
 		// .............................................................................
-		internal void Refresh() {
-			RefreshAt(-1, -1);
+		internal void StartNextScene() {
+			StartScene(-1, -1);
 		}
 
 		// .............................................................................
-		internal void RefreshAt(int scene, int variant) {
+		internal void StartScene(int scene, int variant) {
 			// Reset first, so a hidden companion or a failed start leaves no scene and no prop
 			// windows behind.
 			this.Reset();
@@ -88,8 +88,8 @@ namespace Companions {
 				foreach(CompanionWindow companion in companions)
 					active |= companion.Visible && (companion.Motion.State == CompanionState.Hang || companion.Motion.State == CompanionState.Run);
 				
-				if(wanderEnabled && sequencer.Tick(elapsed, active))
-					Refresh();
+				if(autoAdventures && sequencer.Tick(elapsed, active))
+					StartNextScene();
 				return;
 			}
 
@@ -246,8 +246,8 @@ namespace Companions {
 							// The logo
 							graphics.DrawImage(logo, new RectangleF((float) actor.Width * 0.47f, (float) actor.Height * 0.485f, (float) actor.Width * 0.1f,  (float) actor.Height * 0.214f)); 
 							// Companions seen through the portholes
-							for(int i = 0; i < 3; i ++)																// for all companions, if highlighted
-								if(owner.planner.IsHighlighted(i)) {
+							for(int i = 0; i < 3; i ++)																// for all companions riding in the van
+								if(owner.planner.IsInVan(i)) {
 									// Porthole offsets and sizes are fractions of the van size,
 									// and index i draws companion i.
 									float left = (float) actor.Width * new float[] {   0.53f,  0.374f, 0.215f   }[i];			// position of each porthole

@@ -136,7 +136,7 @@ namespace Companions
         /// True while an actor rides inside the van: after 4 s, boarded actors have faded below
         /// 0.05 alpha.
         /// </summary>
-        public bool IsHighlighted(int actor) { return Playing && Scene == 3 && Present[actor] && Elapsed > 4 && Actors[actor].Alpha < .05; }
+        public bool IsInVan(int actor) { return Playing && Scene == 3 && Present[actor] && Elapsed > 4 && Actors[actor].Alpha < .05; }
 
         private void PlayVan(double t)
         {

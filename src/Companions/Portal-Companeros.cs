@@ -496,14 +496,14 @@ namespace Companions
         {
             Paused = false;
             Tray.Text = "El Portal Enigmático · Compañeros";
-            Overlay.RefreshAt(adventure, variant);
+            Overlay.StartScene(adventure, variant);
         }
 
         internal void ShowNextAdventure()
         {
             Paused = false;
             Tray.Text = "El Portal Enigmático · Compañeros";
-            Overlay.Refresh();
+            Overlay.StartNextScene();
         }
 
         internal void StopAdventure()
@@ -514,7 +514,7 @@ namespace Companions
 
         internal void SetAutoAdventures(bool enabled)
         {
-            Overlay.wanderEnabled = enabled;
+            Overlay.autoAdventures = enabled;
         }
 
         internal void SetCompanionVisible(int pet, bool visible)

@@ -55,19 +55,19 @@ namespace Companions.Tests
         }
 
         [Fact]
-        public void HighlightedOnlyWhileRidingInTheVan()
+        public void InVanOnlyWhileRidingInIt()
         {
             var director = new CutsceneDirector();
             Start(director, 3, true, false, true);
             Run(director, 2);
-            Assert.False(director.IsHighlighted(0));
+            Assert.False(director.IsInVan(0));
             Run(director, 10);
-            Assert.Equal(new[] { true, false, true }, new[] { director.IsHighlighted(0), director.IsHighlighted(1), director.IsHighlighted(2) });
+            Assert.Equal(new[] { true, false, true }, new[] { director.IsInVan(0), director.IsInVan(1), director.IsInVan(2) });
             Run(director, 45);
-            Assert.False(director.IsHighlighted(0));
+            Assert.False(director.IsInVan(0));
             Start(director, 4, true, true, true);
             Run(director, 10);
-            Assert.False(director.IsHighlighted(0));
+            Assert.False(director.IsInVan(0));
         }
 
         [Fact]
