@@ -129,7 +129,7 @@ namespace Companions
             sprite.Label = actor == 1 ?
                 "anton-pilot" : actor == 0 ?
                 "diego-camera" : "felix-laptop";
-            sprite.Y = sprite.Y - Math.Abs(Math.Sin(time * 2.5 + actor)) * Sizes[actor] * .008;
+            sprite.Y -= Math.Abs(Math.Sin(time * 2.5 + actor)) * Sizes[actor] * .008;
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace Companions
                 Camera.Label = "camera"; Camera.Width = Camera.Height = leadSize * .64;
                 Camera.X = Clamp(Actors[lead].X - leadSize * .08, 0, Width - Camera.Width);
                 Camera.Y = Height - Camera.Height;
-                Camera.Alpha = Clamp(t - 2, 0, 1) * Clamp((28.0 - t), 0, 1);
+                Camera.Alpha = Clamp(t - 2, 0, 1) * Clamp(28.0 - t, 0, 1);
             }
         }
 
@@ -419,7 +419,7 @@ namespace Companions
                         // Scene 0 script: actor 2 jumps 5-9 s, actor 1 dances 12-16, and actor 2
                         // dances 14-17. From 16 s, actor 0 dances and actor 1 walks to 69% of the
                         // width, where the drone comes down.
-                        if (t >= 5 && t < 9) { third.Stationary = false; third.Frame = 11; third.Y -= Math.Abs(Math.Sin(((t - 5.0) * Math.PI) * 1.5)) * thirdSize * .22; third.X += Math.Sin((t - 5.0) * 4) * thirdSize * .08; }
+                        if (t >= 5 && t < 9) { third.Stationary = false; third.Frame = 11; third.Y -= Math.Abs(Math.Sin((t - 5.0) * Math.PI * 1.5)) * thirdSize * .22; third.X += Math.Sin((t - 5.0) * 4) * thirdSize * .08; }
                         if (t >= 12 && t < 16) { second.Stationary = false; second.Frame = 6 + (int)(t * 4) % 2; }
                         if (t >= 14 && t < 17) { third.Stationary = false; third.Frame = 6 + (int)(t * 4) % 2; }
                         if (t >= 16) { first.Stationary = false; first.Frame = 6 + (int)(t * 4) % 2; second.Stationary = false; second.X = Ease(second.X, Width * .69 - secondSize / 2.0, (t - 16.0) / 3.0); second.Frame = t < 19 ? (int)(t * 8) % 4 : 13; second.Y -= t < 19 ? 0 : Math.Abs(Math.Sin(t * 3)) * secondSize * .025; }

@@ -418,11 +418,11 @@ namespace Companions
         internal bool Exiting;
         internal Rectangle GetActiveScreenBounds()
         {
-            Screen[] value = Screen.AllScreens;
+            Screen[] screens = Screen.AllScreens;
             // Clamps an index left over from a monitor that is gone. For example, index 2 with two
             // screens becomes 1. The result is stored back.
-            ScreenIndex = Math.Min(ScreenIndex, value.Length - 1);
-            return value[ScreenIndex].WorkingArea;
+            ScreenIndex = Math.Min(ScreenIndex, screens.Length - 1);
+            return screens[ScreenIndex].WorkingArea;
         }
         internal Icon AppIcon;
 
